@@ -8,9 +8,7 @@ using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using Sandbox;
-using Sandbox.Internal;
 using Sandbox.Rcon;
-using StringComparer = Sandbox.StringComparer;
 
 namespace ConsoleShared
 {

@@ -6,9 +6,7 @@ using System.IO.IsolatedStorage;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Sandbox;
-using Sandbox.Internal;
 using Sandbox.Rcon;
-using StringComparer = Sandbox.StringComparer;
 using System.Linq;
 using ConsoleShared.Components;
 
@@ -152,7 +150,7 @@ namespace ConsoleShared
 
 		public void AddLine( string message ) => AddLine( message, DateTime.UtcNow, "info", null, null );
 
-		public PropertySheet PropertySheet { get; set; }
+		public Components.PropertySheet PropertySheet { get; set; }
 
 		public TimeSpan ConnectionLength
 		{

@@ -382,7 +382,7 @@ namespace ConsoleShared.Components
 
 		void SelectEntry( ConsoleEntry e )
 		{
-			var sheet = new PropertySheet()
+			var sheet = new Sandbox.Rcon.PropertySheet()
 			{
 				Name = "Console Output",
 				Type = "ConsoleOutput",

@@ -69,7 +69,7 @@ namespace ConsoleShared.Components
 		{
 			Selected = r;
 
-			var sheet = new PropertySheet()
+			var sheet = new Sandbox.Rcon.PropertySheet()
 			{
 				Name = "Hotload Result",
 				Type = "HotloadResult",

@@ -59,7 +59,7 @@ namespace ConsoleShared.Components.PropertySheets
 			builder.CloseElement();
 		}
 
-		private static void RenderSection( RenderTreeBuilder builder, string title, RenderFragment body )
+		internal static void RenderSection( RenderTreeBuilder builder, string title, RenderFragment body )
 		{
 			builder.OpenElement( 0, "div" );
 			builder.AddAttribute( 1, "class", "section" );
@@ -73,7 +73,7 @@ namespace ConsoleShared.Components.PropertySheets
 			builder.CloseElement();
 		}
 
-		private static RenderFragment ValueBody( object value ) => builder =>
+		internal static RenderFragment ValueBody( object value ) => builder =>
 		{
 			builder.AddMarkupContent( 0, "\r\n\t\t" );
 			builder.OpenElement( 1, "div" );
