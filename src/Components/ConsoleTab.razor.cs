@@ -20,7 +20,7 @@ namespace ConsoleShared.Components
 		ElementReference InputField;
 
 		string Key;
-		string textInput;
+		string textInput = "";
 
 
 		bool HideErrors { get; set; }

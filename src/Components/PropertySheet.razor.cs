@@ -29,6 +29,7 @@ namespace ConsoleShared.Components
 			// A sheet handed in directly has no command, so clearing UpdateCommand stops polling
 			// from replacing it.
 			UpdateCommand = null;
+			_json = null;
 			Sheet = sheet;
 			StateHasChanged();
 		}

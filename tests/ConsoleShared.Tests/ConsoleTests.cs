@@ -136,7 +136,7 @@ namespace ConsoleShared.Tests
 			tab.Find( "input[name=ConsoleInput]" ).KeyDown( Key( "`" ) );
 
 			Assert.NotNull( tab.Instance.SelectedItem );
-			Assert.Null( tab.Find( "input[name=ConsoleInput]" ).GetAttribute( "value" ) );
+			Assert.Equal( "", tab.Find( "input[name=ConsoleInput]" ).GetAttribute( "value" ) );
 		}
 
 		[Fact]

@@ -69,14 +69,17 @@ namespace ConsoleShared.Tests
 		[Fact]
 		public async Task J4_a_command_is_echoed_then_its_reply_or_its_failure()
 		{
+			await Key( "Enter" );
+			page.WaitForAssertion( () => Assert.Equal( new[] { "> ", "Unknown command ''" }, Lines() ), Wait );
+
 			await Run( "sv_gravity" );
-			page.WaitForAssertion( () => Assert.Equal( new[] { "> sv_gravity", "800" }, Lines() ), Wait );
+			page.WaitForAssertion( () => Assert.Equal( new[] { "> sv_gravity", "800" }, Lines().Skip( 2 ) ), Wait );
 
 			await Run( "status" );
 			page.WaitForAssertion( () => Assert.StartsWith( "Entities   : ", Lines().Last() ), Wait );
 
 			await Run( "bogus" );
-			page.WaitForAssertion( () => Assert.Equal( "Unknown command 'bogus'", Lines( ".level-error .message" ).Single() ), Wait );
+			page.WaitForAssertion( () => Assert.Equal( "Unknown command 'bogus'", Lines( ".level-error .message" ).Last() ), Wait );
 		}
 
 		[Fact]
@@ -125,6 +128,14 @@ namespace ConsoleShared.Tests
 			Assert.Equal( "crate", Lines( ".entity-row" ).Last() );
 			await Run( $"ent_remove {Lines().Last()}" );
 			page.WaitForAssertion( () => Assert.DoesNotContain( "crate", Lines( ".entity-row" ) ), Wait );
+
+			// Picked again after a console line, the entity's sheet comes back.
+			await page.FindAll( ".entity-row" )[4].MouseDownAsync( new MouseEventArgs() );
+			page.WaitForAssertion( () => Assert.Contains( "game_rules", page.FindAll( ".propertysheet input" ).Select( x => x.GetAttribute( "value" ) ) ), Wait );
+			await page.Find( ".level-input" ).ClickAsync( new MouseEventArgs() );
+			Assert.Empty( page.FindAll( ".propertysheet input" ) );
+			await page.FindAll( ".entity-row" )[4].MouseDownAsync( new MouseEventArgs() );
+			page.WaitForAssertion( () => Assert.Contains( "game_rules", page.FindAll( ".propertysheet input" ).Select( x => x.GetAttribute( "value" ) ) ), Wait );
 		}
 
 		[Fact]
