@@ -62,7 +62,7 @@ namespace ConsoleShared
 				}
 				else if ( rcvResult.MessageType == WebSocketMessageType.Binary )
 				{
-					ReadBinaryMessage( rcvBytes );
+					ReadBinaryMessage( rcvBuffer.Slice( 0, rcvResult.Count ).ToArray() );
 				}
 				else if ( rcvResult.MessageType == WebSocketMessageType.Close )
 				{
@@ -94,8 +94,7 @@ namespace ConsoleShared
 				ptr = Unsafe.Add<int>( ptr, 1 ); // 32 bit size
 
 				// Negative sizes and sizes past the buffer end are rejected, so the copy stays
-				// inside the array. With the 4 MB buffer, the largest accepted size is 4 MB minus
-				// 5 bytes.
+				// inside the bytes this message brought.
 				if ( size < 0 || size > buffer.Length - headerSize )
 				{
 					Debug.WriteLine( $"Invalid Binary Message Size: {size}\n" );
@@ -134,7 +133,9 @@ namespace ConsoleShared
 
 				byte[] sendBytes = Encoding.UTF8.GetBytes( ping );
 				var sendBuffer = new ArraySegment<byte>( sendBytes );
-				socket.SendAsync( sendBuffer, WebSocketMessageType.Text, true, tokenSource.Token ).Wait();
+				// The socket takes one send at a time, so pings and commands take turns.
+				lock ( socket )
+					socket.SendAsync( sendBuffer, WebSocketMessageType.Text, true, tokenSource.Token ).Wait();
 
 				await Task.Delay( 500 );
 			}
@@ -151,9 +152,9 @@ namespace ConsoleShared
 
 		internal static async Task<Connection> TryLocal()
 		{
+			var socket = new ClientWebSocket();
 			try
 			{
-				var socket = new ClientWebSocket();
 				var uri = new Uri( "ws://127.0.0.1:29016/" );
 				// Connect gets 250 ms before the token cancels it; the exception is caught below
 				// and null is returned.
@@ -171,7 +172,11 @@ namespace ConsoleShared
 				}
 
 				// Returns null when the handshake ended in any state other than Open.
-				if ( socket.State != WebSocketState.Open ) return null;
+				if ( socket.State != WebSocketState.Open )
+				{
+					socket.Dispose();
+					return null;
+				}
 
 				Debug.WriteLine( "Socket Connected" );
 				return new Connection( socket );
@@ -180,6 +185,7 @@ namespace ConsoleShared
 			{
 				Debug.WriteLine( e.Message );
 				Debug.WriteLine( e.StackTrace );
+				socket.Dispose();
 				return null;
 			}
 		}
@@ -197,7 +203,8 @@ namespace ConsoleShared
 			byte[] sendBytes = Encoding.UTF8.GetBytes( json );
 			var sendBuffer = new ArraySegment<byte>( sendBytes );
 			// Blocks the caller until the send completes.
-			socket.SendAsync( sendBuffer, WebSocketMessageType.Text, true, tokenSource.Token ).Wait();
+			lock ( socket )
+				socket.SendAsync( sendBuffer, WebSocketMessageType.Text, true, tokenSource.Token ).Wait();
 		}
 	}
 }

@@ -131,11 +131,10 @@ namespace ConsoleShared
 
 		public void AddLine( string message, DateTime time, string level = "info", string logger = null, string stack = null )
 		{
-			// "hh" is a 12-hour format without AM/PM, so 13:05:00 shows as 01:05:00.
 			var e = new ConsoleEntry()
 			{
 				Message = message,
-				Time = time.ToString( "hh:mm:ss" ),
+				Time = time.ToString( "HH:mm:ss" ),
 				Logger = logger,
 				Level = level,
 				Repeats = 1,
@@ -148,7 +147,7 @@ namespace ConsoleShared
 			OnNewConsoleEntry?.Invoke();
 		}
 
-		public void AddLine( string message ) => AddLine( message, DateTime.UtcNow, "info", null, null );
+		public void AddLine( string message ) => AddLine( message, DateTime.Now, "info", null, null );
 
 		public Components.PropertySheet PropertySheet { get; set; }
 
@@ -196,6 +195,10 @@ namespace ConsoleShared
 				return;
 			}
 
+			// A command with no return value has no Json to print.
+			if ( data.Json == null )
+				return;
+
 			AddLine( JsonToTable( data.Json ), DateTime.Now, "result", null, null );
 		}
 
@@ -222,7 +225,7 @@ namespace ConsoleShared
 				return default;
 			}
 
-			return JsonSerializer.Deserialize<T>( data.Json );
+			return data.Json == null ? default : JsonSerializer.Deserialize<T>( data.Json );
 		}
 
 		string JsonToTable( string json )
@@ -256,7 +259,7 @@ namespace ConsoleShared
 
 		public void Disconnect()
 		{
-			connection.Close();
+			connection?.Close();
 		}
 
 		public override string ToString() => sessionName;
@@ -490,13 +493,13 @@ namespace ConsoleShared
 
 		/// <summary>
 		/// Compares the raw JSON with the previous reply, so panels are deserialized only when it
-		/// changed; returns true only then.
+		/// changed; returns true only then. No reply keeps the panels of the last one.
 		/// </summary>
 		public async Task<bool> RefreshPanels()
 		{
 			var json = await SendGetStringAsync( "panel_list" );
 
-			if ( json == _panelEntriesJson )
+			if ( json == null || json == _panelEntriesJson )
 				return false;
 
 			_panelEntriesJson = json;

@@ -369,8 +369,11 @@ namespace ConsoleShared.Components
 			{
 				// Swaps to running process
 				SetForegroundWindow(process.MainWindowHandle);
-				return;
+				break;
 			}
+
+			foreach (var process in sandboxProcess)
+				process.Dispose();
 		}
 
 		void ClearConsole()

@@ -29,8 +29,8 @@ namespace ConsoleShared.Components
 
 					builder.OpenElement(5, "div");
 					builder.AddAttribute(6, "class", "title");
-					// For example "05 Mar 24 3:07:09".
-					builder.AddContent(7, entry.Created.ToString("dd MMM yy h:mm:ss"));
+					// For example "05 Mar 24 15:07:09".
+					builder.AddContent(7, entry.Created.ToString("dd MMM yy H:mm:ss"));
 					builder.CloseElement();
 
 					builder.OpenElement(8, "div");

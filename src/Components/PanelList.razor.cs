@@ -162,9 +162,16 @@ namespace ConsoleShared.Components
 				}
 
 				await Task.Delay( 100 );
-				if ( await Session.RefreshPanels() )
+				try
 				{
-					StateHasChanged();
+					if ( await Session.RefreshPanels() )
+					{
+						StateHasChanged();
+					}
+				}
+				catch ( Exception e )
+				{
+					Session.AddLine( e.Message, DateTime.Now, "error", "console", e.StackTrace );
 				}
 			}
 		}

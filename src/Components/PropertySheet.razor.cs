@@ -37,9 +37,9 @@ namespace ConsoleShared.Components
 		public async Task<bool> Refresh( string command )
 		{
 			var json = await Session.SendGetStringAsync( command );
-			// Identical JSON skips deserialising and re-rendering; the return value tells the
-			// caller whether anything changed.
-			if ( json == _json ) return false;
+			// Identical JSON, or no reply, skips deserialising and re-rendering; the return value
+			// tells the caller whether anything changed.
+			if ( json == null || json == _json ) return false;
 			_json = json;
 
 			Sheet = JsonSerializer.Deserialize<Sandbox.Rcon.PropertySheet>( json );
@@ -64,7 +64,14 @@ namespace ConsoleShared.Components
 
 				if ( !string.IsNullOrEmpty( UpdateCommand ) )
 				{
-					if ( await Refresh( UpdateCommand ) ) nochanges = 0;
+					try
+					{
+						if ( await Refresh( UpdateCommand ) ) nochanges = 0;
+					}
+					catch ( Exception e )
+					{
+						Session.AddLine( e.Message, DateTime.Now, "error", "console", e.StackTrace );
+					}
 				}
 			}
 		}

@@ -188,14 +188,16 @@ namespace Game
 		}
 
 		/// <summary>
-		/// The value goes back as JSON; a failure goes back as its message and its stack trace.
+		/// The value goes back as JSON, and a command with no value sends none; a failure goes back
+		/// as its message and its stack trace.
 		/// </summary>
 		CommandResult Run( Command command )
 		{
 			var result = new CommandResult { Guid = command.Guid };
 			try
 			{
-				result.Json = JsonSerializer.Serialize( Execute( Split( command.Cmd ) ) );
+				var value = Execute( Split( command.Cmd ) );
+				result.Json = value == null ? null : JsonSerializer.Serialize( value );
 			}
 			catch ( Exception e )
 			{

@@ -1,4 +1,5 @@
 using Bunit;
+using ConsoleShared.Components;
 using ConsoleShared.Pages;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
@@ -32,18 +33,26 @@ namespace ConsoleShared.Tests
 			await Key( "Enter" );
 		}
 
+		Session Session => page.FindComponent<ConsoleTab>().Instance.Session;
+
 		string[] Lines( string selector = ".consoleoutput .message" ) => page.FindAll( selector ).Select( x => x.TextContent ).ToArray();
 
 		[Fact]
 		public async Task J2_a_session_tab_follows_the_game_going_and_coming_back()
 		{
 			Assert.Contains( "active", page.Find( ".session-tab" ).ClassName );
+			var session = Session;
+			Assert.True( await session.RefreshPanels() );
 
 			await fixture.Game.StopAsync();
 			try
 			{
 				page.WaitForAssertion( () => Assert.True( page.Find( "input[name=ConsoleInput]" ).HasAttribute( "disabled" ) ), Wait );
 				Assert.Empty( page.FindAll( ".session-tab.connected" ) );
+				// The dropped session keeps its panels and can still be told to disconnect.
+				Assert.False( await session.RefreshPanels() );
+				Assert.NotEmpty( session.PanelEntries );
+				session.Disconnect();
 			}
 			finally
 			{
@@ -80,6 +89,10 @@ namespace ConsoleShared.Tests
 
 			await Run( "bogus" );
 			page.WaitForAssertion( () => Assert.Equal( "Unknown command 'bogus'", Lines( ".level-error .message" ).Last() ), Wait );
+
+			// A command with no value sends no JSON back.
+			await page.InvokeAsync( () => Session.SubmitCommand( "echo quiet" ) );
+			Assert.Null( await page.InvokeAsync( () => Session.QueryCommand<string>( "echo quiet" ).AsTask() ) );
 		}
 
 		[Fact]
@@ -136,6 +149,11 @@ namespace ConsoleShared.Tests
 			Assert.Empty( page.FindAll( ".propertysheet input" ) );
 			await page.FindAll( ".entity-row" )[4].MouseDownAsync( new MouseEventArgs() );
 			page.WaitForAssertion( () => Assert.Contains( "game_rules", page.FindAll( ".propertysheet input" ).Select( x => x.GetAttribute( "value" ) ) ), Wait );
+
+			// A refresh the game fails, as for an entity that is gone, keeps the sheet.
+			var sheet = page.FindComponent<PropertySheet>().Instance;
+			Assert.False( await page.InvokeAsync( () => sheet.Refresh( "sv_entity_props 1" ) ) );
+			Assert.Contains( "game_rules", page.FindAll( ".propertysheet input" ).Select( x => x.GetAttribute( "value" ) ) );
 		}
 
 		[Fact]

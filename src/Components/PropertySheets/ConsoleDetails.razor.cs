@@ -216,16 +216,16 @@ namespace ConsoleShared.Components.PropertySheets
 
 				// Logs the full command line at error level so it shows in the console; the quoted
 				// args string is only used for this log line.
-				Session.AddLine( $"{comLocation} {args}", DateTime.UtcNow, "error" );
+				Session.AddLine( $"{comLocation} {args}", DateTime.Now, "error" );
 
 				// Arguments go through ArgumentList, so each is passed as one argument even when
 				// it contains spaces.
-				System.Diagnostics.Process.Start( startInfo );
+				System.Diagnostics.Process.Start( startInfo )?.Dispose();
 			}
 			catch ( System.Exception e )
 			{
-				Session.AddLine( $"Couldn't Open File: {filename}", DateTime.UtcNow, "error" );
-				Session.AddLine( e.Message, DateTime.UtcNow, "error", "Console", e.StackTrace );
+				Session.AddLine( $"Couldn't Open File: {filename}", DateTime.Now, "error" );
+				Session.AddLine( e.Message, DateTime.Now, "error", "Console", e.StackTrace );
 			}
 		}
 
@@ -233,9 +233,17 @@ namespace ConsoleShared.Components.PropertySheets
 		{
 			// A running devenv is preferred so the file opens in that instance; only the first
 			// process found is used.
-			foreach ( var process in System.Diagnostics.Process.GetProcessesByName( "devenv" ) )
+			var running = System.Diagnostics.Process.GetProcessesByName( "devenv" );
+			try
 			{
-				return process.MainModule.FileName;
+				foreach ( var process in running )
+				{
+					return process.MainModule.FileName;
+				}
+			}
+			finally
+			{
+				foreach ( var process in running ) process.Dispose();
 			}
 
 			foreach ( var location in vslocations )
