@@ -122,7 +122,7 @@ namespace ConsoleShared.Components
 			builder.AddAttribute(36, "disabled", !Session.IsConnected);
 			builder.AddAttribute(37, "name", "ConsoleInput");
 			builder.AddAttribute(38, "type", "text");
-			builder.AddAttribute(39, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, ConsoleInputKeyUp));
+			builder.AddAttribute(39, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, ConsoleInputKeyDown));
 			builder.AddAttribute(40, "placeholder", "Command...");
 			builder.AddAttribute(41, "autocomplete", "off");
 			builder.AddAttribute(42, "value", BindConverter.FormatValue(TextInput));
@@ -239,7 +239,7 @@ namespace ConsoleShared.Components
 			return filtered.TakeLast(1000);
 		}
 
-		void ConsoleInputKeyUp(Microsoft.AspNetCore.Components.Web.KeyboardEventArgs args)
+		void ConsoleInputKeyDown(Microsoft.AspNetCore.Components.Web.KeyboardEventArgs args)
 		{
 			Key = args.Key;
 
@@ -248,8 +248,8 @@ namespace ConsoleShared.Components
 			bool isEnter = args.Key == "Enter" || args.Key == "Return";
 			// The backtick key brings the game window forward instead of being treated as a
 			// command key.
-			bool isWeirdOne = args.Key == "`";
-			if (isWeirdOne)
+			bool isBacktick = args.Key == "`";
+			if (isBacktick)
 			{
 				SwitchToGame();
 			}
@@ -364,15 +364,15 @@ namespace ConsoleShared.Components
 		{
 			// Only the first process named "sandbox" is brought forward. If there is none, nothing
 			// happens.
-			var sandboxProcess = Process.GetProcessesByName("sandbox");
-			foreach (var process in sandboxProcess)
+			var sandboxProcesses = Process.GetProcessesByName("sandbox");
+			foreach (var process in sandboxProcesses)
 			{
 				// Swaps to running process
 				SetForegroundWindow(process.MainWindowHandle);
 				break;
 			}
 
-			foreach (var process in sandboxProcess)
+			foreach (var process in sandboxProcesses)
 				process.Dispose();
 		}
 
