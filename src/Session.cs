@@ -346,9 +346,7 @@ namespace ConsoleShared
 
 		public async Task RefreshLibrary()
 		{
-			var entries = await SendAsync<LibraryEntry[]>( "library_list" );
-
-			LibraryEntries = entries;
+			LibraryEntries = await SendAsync<LibraryEntry[]>( "library_list" );
 		}
 
 		/// <summary>

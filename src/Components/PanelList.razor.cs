@@ -64,7 +64,7 @@ namespace ConsoleShared.Components
 				// isOpen is captured at render time; the toggle flips the value shown, and the
 				// next render picks up the new state.
 				__builder.AddAttribute( 15, "onmousedown", EventCallback.Factory.Create<MouseEventArgs>( this, e => OpenState[panel.PanelId] = !isOpen ) );
-				__builder.AddContent( 16, (char)(isOpen ? '\uf078' : '\uf054') );
+				__builder.AddContent( 16, isOpen ? '\uf078' : '\uf054' );
 				__builder.CloseElement();
 				__builder.AddMarkupContent( 17, "\r\n" );
 			}

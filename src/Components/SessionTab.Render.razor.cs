@@ -34,7 +34,7 @@ namespace ConsoleShared.Components
 			__builder.OpenElement( 6, "div" );
 			__builder.AddAttribute( 7, "class", "name" );
 			// The session object is rendered as content, so the tab label is its string form.
-			__builder.AddContent( 8, (object)Session );
+			__builder.AddContent( 8, Session );
 			__builder.CloseElement();
 
 			__builder.AddMarkupContent( 9, "\r\n\t\t\r\n\t" );
