@@ -25,7 +25,7 @@ namespace ConsoleShared.Tests
 		static KeyboardEventArgs Key( string key ) => new KeyboardEventArgs { Key = key };
 
 		[Fact]
-		public void J1_host_serves_the_page_and_unknown_addresses_say_so_inside_the_layout()
+		public void Host_serves_the_page_and_unknown_addresses_say_so_inside_the_layout()
 		{
 			Environment.SetEnvironmentVariable( "ASPNETCORE_URLS", "http://127.0.0.1:5123" );
 			using var host = Program.BuildHost();
@@ -42,14 +42,14 @@ namespace ConsoleShared.Tests
 		}
 
 		[Fact]
-		public void J4_console_text_puts_array_items_on_lines_and_object_members_in_columns()
+		public void Console_text_puts_array_items_on_lines_and_object_members_in_columns()
 		{
 			Assert.Equal( "1\n2\n", JsonSerializer.Deserialize<JsonElement>( "[1,2]" ).ToConsoleText() );
 			Assert.Equal( "Name       : x\nLongerThanTen : 1\n", JsonSerializer.Deserialize<JsonElement>( "{\"Name\":\"x\",\"LongerThanTen\":1}" ).ToConsoleText() );
 		}
 
 		[Fact]
-		public void J6_history_walks_earlier_commands_newest_first_each_once_and_is_kept()
+		public void History_walks_earlier_commands_newest_first_each_once_and_is_kept()
 		{
 			var tab = Render<ConsoleTab>( p => p.Add( x => x.Session, session ) );
 			foreach ( var command in new[] { "first", "second", "first " } )
@@ -75,7 +75,7 @@ namespace ConsoleShared.Tests
 		}
 
 		[Fact]
-		public void J7_filter_toggles_cap_and_clear()
+		public void Filter_toggles_cap_and_clear()
 		{
 			session.AddLine( "Careful now", DateTime.Now, "warn" );
 			session.AddLine( "broken", DateTime.Now, "error" );
@@ -102,7 +102,7 @@ namespace ConsoleShared.Tests
 		}
 
 		[Fact]
-		public void J5_selection_wraps_a_click_fills_the_field_and_a_key_replaces_the_text()
+		public void Selection_wraps_a_click_fills_the_field_and_a_key_replaces_the_text()
 		{
 			session.ConsoleComplete.AddRange( new[] { "alpha", "beta", "gamma" }.Select( x => new AutoComplete { Name = x, Value = "1", Help = "help " + x } ) );
 			var tab = Render<ConsoleTab>( p => p.Add( x => x.Session, session ) );
@@ -127,7 +127,7 @@ namespace ConsoleShared.Tests
 		}
 
 		[Fact]
-		public void J10_backtick_switches_to_the_game_instead_of_typing()
+		public void Backtick_switches_to_the_game_instead_of_typing()
 		{
 			var tab = Render<ConsoleTab>( p => p.Add( x => x.Session, session ) );
 			session.ConsoleComplete.Add( new AutoComplete { Name = "alpha" } );
@@ -140,7 +140,7 @@ namespace ConsoleShared.Tests
 		}
 
 		[Fact]
-		public void J8_stack_frames_show_files_only_where_a_frame_has_one()
+		public void Stack_frames_show_files_only_where_a_frame_has_one()
 		{
 			var method = "Some.Very.Long.Namespace.Of.Many.Parts.Type.Method";
 			var entry = new ConsoleEntry { Logger = "game", Level = "error", Message = "broken", Stack = $"   at {method}() in /src/World.cs:line 42\r\n   at Plain.Frame()\r\n   at Gen.Frame() in Sandbox.Generator.Code.cs:line 1\r\nnot a frame" };
@@ -156,7 +156,7 @@ namespace ConsoleShared.Tests
 		}
 
 		[Fact]
-		public void J9_opening_a_frame_with_no_vsopen_says_why()
+		public void Opening_a_frame_with_no_vsopen_says_why()
 		{
 			var entry = new ConsoleEntry { Stack = "   at A.B() in /src/World.cs:line 42" };
 			var details = Render<ConsoleDetails>( p => p.Add( x => x.Session, session ).Add( x => x.Entry, entry ) );
@@ -167,7 +167,7 @@ namespace ConsoleShared.Tests
 		}
 
 		[Fact]
-		public void J11_server_and_client_copies_merge_by_network_id_until_both_are_gone()
+		public void Server_and_client_copies_merge_by_network_id_until_both_are_gone()
 		{
 			session.AddOrUpdateEntity( new Entity { Hash = 11, Id = 5, Name = "crate", Server = true } );
 			session.AddOrUpdateEntity( new Entity { Hash = 12, Id = 5, Name = "crate" } );
@@ -187,7 +187,7 @@ namespace ConsoleShared.Tests
 		}
 
 		[Fact]
-		public void J13_library_tab_lists_names_or_says_there_are_none()
+		public void Library_tab_lists_names_or_says_there_are_none()
 		{
 			var tab = Render<LibraryTab>( p => p.Add( x => x.Session, session ) );
 			Assert.Equal( "there are no libraries", tab.Find( ".nothing" ).TextContent );
@@ -198,7 +198,7 @@ namespace ConsoleShared.Tests
 		}
 
 		[Fact]
-		public void J15_sheet_sorts_values_and_shows_booleans_as_checkboxes()
+		public void Sheet_sorts_values_and_shows_booleans_as_checkboxes()
 		{
 			var sheet = Render<Components.PropertySheet>( p => p.Add( x => x.Session, session ) );
 			var values = new List<Sandbox.Rcon.PropertySheet.Property>
@@ -216,7 +216,7 @@ namespace ConsoleShared.Tests
 		}
 
 		[Fact]
-		public void J16_tab_buttons_switch_the_visible_panel()
+		public void Tab_buttons_switch_the_visible_panel()
 		{
 			var libraries = Render<Libraries>( p => p.Add( x => x.Session, session ) );
 
@@ -227,7 +227,7 @@ namespace ConsoleShared.Tests
 		}
 
 		[Fact]
-		public void J17_first_render_activation_and_window_position()
+		public void First_render_activation_and_window_position()
 		{
 			int fired = 0;
 			Action count = () => fired++;

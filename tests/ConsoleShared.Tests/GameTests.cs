@@ -38,7 +38,7 @@ namespace ConsoleShared.Tests
 		string[] Lines( string selector = ".consoleoutput .message" ) => page.FindAll( selector ).Select( x => x.TextContent ).ToArray();
 
 		[Fact]
-		public async Task J2_a_session_tab_follows_the_game_going_and_coming_back()
+		public async Task A_session_tab_follows_the_game_going_and_coming_back()
 		{
 			Assert.Contains( "active", page.Find( ".session-tab" ).ClassName );
 			var session = Session;
@@ -64,7 +64,7 @@ namespace ConsoleShared.Tests
 		}
 
 		[Fact]
-		public async Task J3_game_output_shows_time_logger_and_message_by_level()
+		public async Task Game_output_shows_time_logger_and_message_by_level()
 		{
 			await Run( "warn careful" );
 
@@ -76,7 +76,7 @@ namespace ConsoleShared.Tests
 		}
 
 		[Fact]
-		public async Task J4_a_command_is_echoed_then_its_reply_or_its_failure()
+		public async Task A_command_is_echoed_then_its_reply_or_its_failure()
 		{
 			await Key( "Enter" );
 			page.WaitForAssertion( () => Assert.Equal( new[] { "> ", "Unknown command ''" }, Lines() ), Wait );
@@ -96,7 +96,7 @@ namespace ConsoleShared.Tests
 		}
 
 		[Fact]
-		public async Task J5_suggestions_come_from_the_game_and_enter_submits_the_selected_one()
+		public async Task Suggestions_come_from_the_game_and_enter_submits_the_selected_one()
 		{
 			await page.Find( "input[name=ConsoleInput]" ).InputAsync( new ChangeEventArgs { Value = "s" } );
 			page.WaitForAssertion( () => Assert.Equal( 6, page.FindAll( ".autocomplete > div" ).Count ), Wait );
@@ -111,7 +111,7 @@ namespace ConsoleShared.Tests
 		}
 
 		[Fact]
-		public async Task J8_a_console_line_shows_its_details_and_stack_frames()
+		public async Task A_console_line_shows_its_details_and_stack_frames()
 		{
 			await Run( "bogus" );
 			page.WaitForAssertion( () => page.Find( ".level-error" ), Wait );
@@ -124,7 +124,7 @@ namespace ConsoleShared.Tests
 		}
 
 		[Fact]
-		public async Task J11_entities_merge_by_network_id_follow_the_game_and_select_each_side()
+		public async Task Entities_merge_by_network_id_follow_the_game_and_select_each_side()
 		{
 			page.WaitForAssertion( () => Assert.Equal( new[] { "viewmodel", "player", "weapon_pistol", "prop_physics", "game_rules" }, Lines( ".entity-row" ).Take( 5 ) ), Wait );
 			Assert.Equal( 2, page.FindAll( ".entity-row" )[1].QuerySelectorAll( ".active" ).Length );
@@ -157,7 +157,7 @@ namespace ConsoleShared.Tests
 		}
 
 		[Fact]
-		public async Task J12_panel_tree_opens_and_selects_a_panel()
+		public async Task Panel_tree_opens_and_selects_a_panel()
 		{
 			await page.Find( "button[title='Panel List']" ).MouseDownAsync( new MouseEventArgs() );
 			page.WaitForAssertion( () => Assert.Equal( "root", page.Find( ".tree .tag" ).TextContent ), Wait );
@@ -174,7 +174,7 @@ namespace ConsoleShared.Tests
 		}
 
 		[Fact]
-		public async Task J13_libraries_of_the_session_list_in_their_tab()
+		public async Task Libraries_of_the_session_list_in_their_tab()
 		{
 			// The list is asked for at the session's start, before the entity lists.
 			page.WaitForAssertion( () => Assert.NotEmpty( page.FindAll( ".entity-row" ) ), Wait );
@@ -184,7 +184,7 @@ namespace ConsoleShared.Tests
 		}
 
 		[Fact]
-		public async Task J14_a_hotload_is_listed_and_shows_its_details()
+		public async Task A_hotload_is_listed_and_shows_its_details()
 		{
 			await Run( "hotload" );
 			page.WaitForAssertion( () => Assert.Contains( "instances took", page.Find( ".hotload-row" ).TextContent ), Wait );
